@@ -264,8 +264,8 @@ namespace VHub_Download
 
       m_bProgrammedOK = false;
 
-      // Polls every 100 ms until the device is present. Cancelling here returns without setting
-      // dwe.Cancel, so Completed sees a normal finish with m_bProgrammedOK false.
+      // Polls every 100 ms until the device is present. Cancelling here sets dwe.Cancel, so
+      // Completed closes the form as for the other waits.
       while (true)
       {
         if (ComplexOpen() == true)
@@ -273,6 +273,7 @@ namespace VHub_Download
 
         if (bwWorker.CancellationPending == true)
         {
+          dwe.Cancel = true;
           Transport_HID.Close();
           m_bProgrammedOK = false;
           return;
