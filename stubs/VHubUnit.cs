@@ -116,7 +116,8 @@ namespace MIRORIA_Transports
           return Reply("SACK");
 
         case 1: // erase the 4096-byte block at the address
-          for (uint u = uAddress - uAddress % 4096; u < uAddress - uAddress % 4096 + 4096; u++)
+          uint uBlock = uAddress - uAddress % 4096;
+          for (uint u = uBlock; u < uBlock + 4096; u++)
             m_dFlash.Remove(u);
           Note("erase " + uAddress.ToString("X8"));
           return Reply("SACK");
