@@ -56,7 +56,8 @@ public class UpdateTests
 
     public void WaitForPicture(string strImageField)
     {
-      for (int i = 0; i < 600 && OnForm(f => Picture(f) != Field(f, strImageField)); i++)
+      // Before OnLoad the picture and the images are all still null.
+      for (int i = 0; i < 600 && OnForm(f => Picture(f) == null || Picture(f) != Field(f, strImageField)); i++)
         Thread.Sleep(100);
       Assert.Same(OnForm(f => Field(f, strImageField)), OnForm(Picture));
     }
@@ -142,6 +143,7 @@ public class UpdateTests
     VHubUnit.Attached = null;
     Run run = new Run();
 
+    run.WaitForPicture("m_imgConnect");
     Thread.Sleep(500);
     run.OnForm(f => { f.Close(); return 0; });
 
