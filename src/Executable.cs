@@ -240,7 +240,10 @@ namespace VHub_Download
       else
       {
         if (m_bProgrammedOK == true)
+        {
           pImage.BackgroundImage = m_imgOK;
+          m_nExitCode = 0;
+        }
         else
         {
           pImage.BackgroundImage = m_imgFail;
