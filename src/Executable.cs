@@ -130,11 +130,9 @@ namespace VHub_Download
       {
         using (BinaryReader br = new BinaryReader(strHEX))
         {
-            Byte[] aTemp_arr = new Byte[4];
-            aTemp_arr = br.ReadBytes(4);
           // The resource starts with a 4-byte little-endian start address, and the remaining bytes
           // are the firmware image.
-          m_uMainAppStartAddress = BitConverter.ToUInt32(aTemp_arr, 0);
+          m_uMainAppStartAddress = BitConverter.ToUInt32(br.ReadBytes(4), 0);
           m_abMainFirmware = br.ReadBytes((int)strHEX.Length - 4);
         }
       }
@@ -662,10 +660,9 @@ namespace VHub_Download
     {
       // Get base time for connected instrument
 
-      DateTime dt = new DateTime();
       // Date and time come from a single reading of the clock, so both commands describe the same
       // instant. The time is the PC's local time.
-      dt = DateTime.Now;
+      DateTime dt = DateTime.Now;
 
       // Apply date to connected
 
