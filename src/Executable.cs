@@ -287,7 +287,7 @@ namespace VHub_Download
 
       ComsMode nComsMode = ComsMode.Undefined;
 
-            if (CheckCorrectUnit(out nComsMode) == true)
+      if (CheckCorrectUnit(out nComsMode) == true)
       {
         bwWorker.ReportProgress(-2);
 
@@ -538,7 +538,7 @@ namespace VHub_Download
           int nDataBytesInThisPacket = 44;
           if (nPacket < 9)
             nDataBytesInThisPacket = 52;
-          
+
           // 8 bytes overhead, 6th byte is the number of data bytes that follow
           m_abBuf[0] = Convert.ToByte('F');
           m_abBuf[1] = Convert.ToByte('A');
@@ -839,18 +839,10 @@ namespace VHub_Download
 
       // Specifically look for the query response
 
-      if (aBuf[0] != 1
-
-        ||
-
-        (aBuf[1] != Convert.ToByte('O') &&
-
-        aBuf[1] != Convert.ToByte('M') &&
-
-        aBuf[1] != Convert.ToByte('V')
-
-        ))
-
+      if (aBuf[0] != 1 ||
+          (aBuf[1] != Convert.ToByte('O') &&
+           aBuf[1] != Convert.ToByte('M') &&
+           aBuf[1] != Convert.ToByte('V')))
         return false;
 
       // Return ok to consider operations proceeding ok
